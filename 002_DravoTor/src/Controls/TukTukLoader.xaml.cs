@@ -1,0 +1,75 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Animation;
+using M = System.Windows.Media;
+
+namespace DravoTor.Controls;
+
+/// <summary>
+/// A small vehicle that drives across the bottom of its host in a loop,
+/// pausing while the control is hidden or its window is minimized.
+/// </summary>
+public partial class TukTukLoader : UserControl
+{
+    private Storyboard motion;
+
+    public TukTukLoader()
+    {
+        InitializeComponent();
+        // Restarts on load and on every resize, because the Travel end point depends on
+        // ActualWidth.
+        Loaded += (_, _) => Restart();
+        SizeChanged += (_, _) => Restart();
+        IsVisibleChanged += (_, _) => RefreshPlayback();
+        // Removes the storyboard on unload and nulls the field, so RefreshPlayback and Seek become
+        // no-ops until the next Restart.
+        Unloaded += (_, _) => { motion?.Remove(this); motion = null; };
+    }
+
+    private void Restart()
+    {
+        // Needs a measured width; below 1 the Travel range would be meaningless.
+        if (!IsLoaded || ActualWidth < 1) return;
+        motion?.Remove(this);
+        motion = new Storyboard();
+        // Starts 220 left of the edge and ends 30 past the right edge, so the vehicle enters and
+        // leaves fully off-screen.
+        Add("Travel", "X", -220, ActualWidth + 30, 4.8, reverse: false);
+        Add("Wheelie", "Angle", -17, -11, 0.65, reverse: true);
+        Add("Bounce", "Y", 0, -2, 0.18, reverse: true);
+        Add("RearSpin", "Angle", 0, 360, 0.42, reverse: false);
+        Add("FrontSpin", "Angle", 0, 360, 0.42, reverse: false);
+        Add("RoadMotion", "X", 0, -130, 0.65, reverse: false);
+        // Passing true makes it controllable, which Pause, Resume and SeekAlignedToLastTick
+        // require.
+        motion.Begin(this, true);
+        RefreshPlayback();
+    }
+
+    /// (glide, wheelie, whirl) right now — the same composite the layer draws.
+    internal (double Glide, double Wheelie, double Whirl) Pose =>
+        (Travel.X, Wheelie.Angle, RearSpin.Angle);
+
+    private void Add(string target, string property, double from, double to, double seconds, bool reverse = false)
+    {
+        var motion = new DoubleAnimation(from, to, TimeSpan.FromSeconds(seconds)) { RepeatBehavior = RepeatBehavior.Forever, AutoReverse = reverse };
+        // Only the back-and-forth motions ease; the looping ones stay linear so each repeat joins
+        // the last without a visible hitch.
+        if (reverse) motion.EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut };
+        Storyboard.SetTargetName(motion, target);
+        Storyboard.SetTargetProperty(motion, new PropertyPath(property));
+        this.motion.Children.Add(motion);
+    }
+
+    internal void RefreshPlayback()
+    {
+        if (motion == null) return;
+        // A window that cannot be found counts as not minimized.
+        var minimized = Window.GetWindow(this)?.WindowState == WindowState.Minimized;
+        if (IsVisible && !minimized) motion.Resume(this);
+        else motion.Pause(this);
+    }
+
+    internal void Seek(double seconds) => motion?.SeekAlignedToLastTick(this, TimeSpan.FromSeconds(seconds), TimeSeekOrigin.BeginTime);
+}
