@@ -15,6 +15,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
@@ -837,17 +838,17 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         gameSession.Refresh(client, battlEye, now);
         NotifyGameSession();
         LaunchWindowOutcome outcome = launchPresentation.Observe(client, battlEye, visibleWindow, now);
-        if (outcome == LaunchWindowOutcome.Waiting) return;
+        if (outcome == LaunchWindowOutcome.Wait) return;
         // The launcher minimizes only when the game window actually appeared. A slow or missing
         // game restores the full launcher with a notice.
-        EndCompactLaunch(outcome == LaunchWindowOutcome.Shown);
-        if (outcome != LaunchWindowOutcome.Shown)
+        EndCompactLaunch(outcome == LaunchWindowOutcome.GameVisible);
+        if (outcome != LaunchWindowOutcome.GameVisible)
         {
             RefreshGameSession();
             // A new LauncherLanguage object is used here, so this notice is built from its default
             // language rather than the player's current choice.
             LauncherLanguage language = new();
-            ShowNotice(language["LaunchNotReady"], language[outcome == LaunchWindowOutcome.Slow ? "LaunchSlow" : "LaunchNotStarted"]);
+            ShowNotice(language["LaunchNotReady"], language[outcome == LaunchWindowOutcome.TimedOut ? "LaunchSlow" : "LaunchNotStarted"]);
         }
     }
 
