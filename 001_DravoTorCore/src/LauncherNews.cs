@@ -53,8 +53,9 @@ public sealed class NewsSequence
     {
         var current = Index < Slides.Count ? Key(Slides[Index]) : null;
         Slides = slides;
-        var kept = slides.ToList().FindIndex(slide => Key(slide) == current);
-        var unseen = slides.ToList().FindIndex(slide => !History.Seen.Contains(Key(slide)));
+        var keys = slides.Select(Key).ToList();
+        var kept = keys.IndexOf(current!);
+        var unseen = keys.FindIndex(key => !History.Seen.Contains(key));
         Index = kept >= 0 ? kept : Math.Max(unseen, 0);
     }
 
