@@ -20,7 +20,8 @@ public static class LaunchPlan
     }
 
     /// <summary>
-    /// Starts the BattlEye bootstrapper in the game folder, which joins the server with the mods.
+    /// Starts the BattlEye bootstrapper in the game folder with its own arguments, then the game's
+    /// arguments that join the server with the mods.
     /// </summary>
     public static ProcessStartInfo Create(ServerProfile server, PlayerSettings player, IReadOnlyList<string> modFolders, Version launcherVersion)
     {
@@ -31,6 +32,8 @@ public static class LaunchPlan
             WorkingDirectory = player.GameDirectory,
             UseShellExecute = false
         };
+        foreach (var bootstrapperArgument in new[] { "0", "1", "1", "-exe", "DayZ_x64.exe" })
+            start.ArgumentList.Add(bootstrapperArgument);
         start.ArgumentList.Add($"-connect={server.Host}");
         start.ArgumentList.Add($"-port={server.Port}");
         start.ArgumentList.Add($"-name={player.PlayerName}");

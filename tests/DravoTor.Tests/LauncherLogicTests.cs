@@ -82,8 +82,8 @@ public sealed class LauncherLogicTests : IDisposable
 
         Assert.Equal(Path.Combine(folder, "DayZ", "DayZ_BE.exe"), plan.FileName);
         Assert.Equal(player.GameDirectory, plan.WorkingDirectory);
-        Assert.Equal(["-connect=127.0.0.1", "-port=2402", "-name=Somchai", @"-mod=C:\Workshop\1559212036;C:\Workshop\1564026768"], plan.ArgumentList);
-        Assert.Equal(3, LaunchPlan.Create(server, player, [], new Version(1, 9, 14, 0)).ArgumentList.Count);
+        Assert.Equal(["0", "1", "1", "-exe", "DayZ_x64.exe", "-connect=127.0.0.1", "-port=2402", "-name=Somchai", @"-mod=C:\Workshop\1559212036;C:\Workshop\1564026768"], plan.ArgumentList);
+        Assert.Equal(8, LaunchPlan.Create(server, player, [], new Version(1, 9, 14, 0)).ArgumentList.Count);
     }
 
     [Theory]
