@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media.Animation;
 
 namespace DravoTor.Controls;
@@ -9,56 +8,30 @@ namespace DravoTor.Controls;
 /// Two boxers behind the news buttons who throw punches in turn: the left one early in each 1.6 s
 /// round, the right one in its second half.
 /// </summary>
-public partial class BoxerSparring : UserControl
+public partial class BoxerSparring : LoopingAnimation
 {
-    private Storyboard? motion;
-    private bool play;
-
     public BoxerSparring()
     {
         InitializeComponent();
-        Loaded += (_, _) => Restart();
-        IsVisibleChanged += (_, _) => RefreshPlayback(play);
-        Unloaded += (_, _) => { motion?.Remove(this); motion = null; };
     }
 
     /// (left punch, right punch) reach right now.
     internal (double CornerGuard, double RiderWheelBase) Pose => (LeftJab.X, RightJab.X);
 
-    internal bool IsPlaying => motion != null && play && IsVisible;
-
-    private void Restart()
+    protected override void Compose(Storyboard motion)
     {
-        motion?.Remove(this);
-        motion = new Storyboard();
         // The left punch is out from 0.2 s to 0.36 s, the right one from 1.0 s to 1.16 s.
-        Add("LeftJab", (0, 0), (0.2, 24), (0.36, 24), (0.56, 0), (1.6, 0));
-        Add("RightJab", (0, 0), (0.8, 0), (1.0, 24), (1.16, 24), (1.36, 0), (1.6, 0));
-        motion.Begin(this, true);
-        RefreshPlayback(play);
+        Add(motion, "LeftJab", (0, 0), (0.2, 24), (0.36, 24), (0.56, 0), (1.6, 0));
+        Add(motion, "RightJab", (0, 0), (0.8, 0), (1.0, 24), (1.16, 24), (1.36, 0), (1.6, 0));
     }
 
-    private void Add(string target, params (double Seconds, double Reach)[] frames)
+    private static void Add(Storyboard motion, string target, params (double Seconds, double Reach)[] frames)
     {
         var punch = new DoubleAnimationUsingKeyFrames { RepeatBehavior = RepeatBehavior.Forever };
         foreach (var (seconds, reach) in frames)
             punch.KeyFrames.Add(new LinearDoubleKeyFrame(reach, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(seconds))));
         Storyboard.SetTargetName(punch, target);
         Storyboard.SetTargetProperty(punch, new PropertyPath("X"));
-        motion!.Children.Add(punch);
+        motion.Children.Add(punch);
     }
-
-    /// <summary>
-    /// The wish is kept, so a call that comes before the control has loaded still applies once it
-    /// does.
-    /// </summary>
-    internal void RefreshPlayback(bool play)
-    {
-        this.play = play;
-        if (motion == null) return;
-        if (play && IsVisible) motion.Resume(this);
-        else motion.Pause(this);
-    }
-
-    internal void Seek(double seconds) => motion?.SeekAlignedToLastTick(this, TimeSpan.FromSeconds(seconds), TimeSeekOrigin.BeginTime);
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media.Animation;
 
 namespace DravoTor.Controls;
@@ -9,17 +8,11 @@ namespace DravoTor.Controls;
 /// A small elephant that walks to and fro above the news and now and then sprays water with its
 /// trunk; it plays only while its host asks for it.
 /// </summary>
-public partial class ElephantWalker : UserControl
+public partial class ElephantWalker : LoopingAnimation
 {
-    private Storyboard? motion;
-    private bool play;
-
     public ElephantWalker()
     {
         InitializeComponent();
-        Loaded += (_, _) => Restart();
-        IsVisibleChanged += (_, _) => RefreshPlayback(play);
-        Unloaded += (_, _) => { motion?.Remove(this); motion = null; };
     }
 
     /// (stride, bob, front leg, back leg, trunk) right now.
@@ -28,22 +21,18 @@ public partial class ElephantWalker : UserControl
 
     internal double WaterOpacity => Spray.Opacity;
 
-    private void Restart()
+    protected override void Compose(Storyboard motion)
     {
-        motion?.Remove(this);
-        motion = new Storyboard();
-        Add("Stride", "X", 0, 60, 6);
-        Add("Bob", "Y", 0, -1.5, 0.4);
-        Add("FrontLeg", "Angle", -14, 14, 0.8);
-        Add("BackLeg", "Angle", 14, -14, 0.8);
+        Add(motion, "Stride", "X", 0, 60, 6);
+        Add(motion, "Bob", "Y", 0, -1.5, 0.4);
+        Add(motion, "FrontLeg", "Angle", -14, 14, 0.8);
+        Add(motion, "BackLeg", "Angle", 14, -14, 0.8);
         // The trunk rises while the spray shows, so the water leaves the trunk's tip.
-        Add("Trunk", "Angle", 0, -35, 1.5);
-        Add("Spray", "Opacity", 0, 0.85, 1.5);
-        motion.Begin(this, true);
-        RefreshPlayback(play);
+        Add(motion, "Trunk", "Angle", 0, -35, 1.5);
+        Add(motion, "Spray", "Opacity", 0, 0.85, 1.5);
     }
 
-    private void Add(string target, string property, double from, double to, double seconds)
+    private static void Add(Storyboard motion, string target, string property, double from, double to, double seconds)
     {
         var step = new DoubleAnimation(from, to, TimeSpan.FromSeconds(seconds))
         {
@@ -53,20 +42,6 @@ public partial class ElephantWalker : UserControl
         };
         Storyboard.SetTargetName(step, target);
         Storyboard.SetTargetProperty(step, new PropertyPath(property));
-        motion!.Children.Add(step);
+        motion.Children.Add(step);
     }
-
-    /// <summary>
-    /// The wish is kept, so a call that comes before the control has loaded still applies once it
-    /// does.
-    /// </summary>
-    internal void RefreshPlayback(bool play)
-    {
-        this.play = play;
-        if (motion == null) return;
-        if (play && IsVisible) motion.Resume(this);
-        else motion.Pause(this);
-    }
-
-    internal void Seek(double seconds) => motion?.SeekAlignedToLastTick(this, TimeSpan.FromSeconds(seconds), TimeSeekOrigin.BeginTime);
 }
