@@ -65,9 +65,8 @@ public sealed class DiscordPresence : IDisposable
             type = 0,
             details = "DravoTor",
             state,
-            largeText = serverName.Length > 128 ? serverName[..128] : serverName,
             timestamps = new { start = startedAt },
-            assets = new { large_image = image, large_text = "VELNEVEX DAYZ • community.example" },
+            assets = new { large_image = image, large_text = serverName.Length > 128 ? serverName[..128] : serverName },
             buttons = new[] { new { label = "Join Server", url = "https://community.example/join" }, new { label = "Get DravoTor", url = "https://community.example/download" } }
         };
         // Publishes a fresh string reference for the worker thread; the worker sends it on its

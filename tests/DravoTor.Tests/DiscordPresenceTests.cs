@@ -30,7 +30,11 @@ public class DiscordPresenceTests
         (opcode, body) = await DiscordPresence.ReadFrameAsync(pipe, timeout.Token);
         var activity = JsonDocument.Parse(body).RootElement;
         Assert.Equal((1, "SET_ACTIVITY"), (opcode, activity.GetProperty("cmd").GetString()));
-        Assert.Equal("DayZ • ONLINE • 12/60 players • 42 ms", activity.GetProperty("args").GetProperty("activity").GetProperty("state").GetString());
+        var sent = activity.GetProperty("args").GetProperty("activity");
+        Assert.Equal("DayZ • ONLINE • 12/60 players • 42 ms", sent.GetProperty("state").GetString());
+        // The server name is the large image's hover text, the activity's own field for it.
+        Assert.Equal("Velnevex", sent.GetProperty("assets").GetProperty("large_text").GetString());
+        Assert.False(sent.TryGetProperty("largeText", out _));
 
         await DiscordPresence.WriteFrameAsync(pipe, 1, Encoding.UTF8.GetBytes("""{"evt":"ERROR","data":{"message":"rejected by test"}}"""), timeout.Token);
         Assert.Contains("IOException", await ended.Task.WaitAsync(timeout.Token));
