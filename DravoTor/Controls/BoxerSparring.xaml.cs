@@ -16,7 +16,7 @@ public partial class BoxerSparring : LoopingAnimation
     }
 
     /// (left punch, right punch) reach right now.
-    internal (double CornerGuard, double RiderWheelBase) Pose => (LeftJab.X, RightJab.X);
+    internal (double LeftPunch, double RightPunch) Pose => (LeftJab.X, RightJab.X);
 
     protected override void Compose(Storyboard motion)
     {

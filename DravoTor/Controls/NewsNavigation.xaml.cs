@@ -38,7 +38,7 @@ public partial class NewsNavigation : UserControl {
     /// Pose, IsBoxing, RefreshPlayback and Seek only forward to the BoxerSparring child, so callers
     /// can drive the background animation without reaching into the template.
     /// </summary>
-    internal (double CornerGuard, double RiderWheelBase) Pose => Boxers.Pose;
+    internal (double LeftPunch, double RightPunch) Pose => Boxers.Pose;
     internal bool IsBoxing => Boxers.IsPlaying;
     internal void RefreshPlayback(bool play) => Boxers.RefreshPlayback(play);
     internal void Seek(double seconds) => Boxers.Seek(seconds);

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using M = System.Windows.Media;
 
 namespace DravoTor.Controls;
 
@@ -47,19 +46,19 @@ public partial class TukTukLoader : UserControl
         RefreshPlayback();
     }
 
-    /// (glide, wheelie, whirl) right now — the same composite the layer draws.
-    internal (double Glide, double Wheelie, double Whirl) Pose =>
+    /// (travel, wheelie, rear wheel spin) right now.
+    internal (double Travel, double Wheelie, double RearSpin) Pose =>
         (Travel.X, Wheelie.Angle, RearSpin.Angle);
 
     private void Add(string target, string property, double from, double to, double seconds, bool reverse = false)
     {
-        var motion = new DoubleAnimation(from, to, TimeSpan.FromSeconds(seconds)) { RepeatBehavior = RepeatBehavior.Forever, AutoReverse = reverse };
+        var animation = new DoubleAnimation(from, to, TimeSpan.FromSeconds(seconds)) { RepeatBehavior = RepeatBehavior.Forever, AutoReverse = reverse };
         // Only the back-and-forth motions ease; the looping ones stay linear so each repeat joins
         // the last without a visible hitch.
-        if (reverse) motion.EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut };
-        Storyboard.SetTargetName(motion, target);
-        Storyboard.SetTargetProperty(motion, new PropertyPath(property));
-        this.motion.Children.Add(motion);
+        if (reverse) animation.EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut };
+        Storyboard.SetTargetName(animation, target);
+        Storyboard.SetTargetProperty(animation, new PropertyPath(property));
+        motion.Children.Add(animation);
     }
 
     internal void RefreshPlayback()
