@@ -1,5 +1,5 @@
-using Steam=SteamKit2;
 using SteamKit2;
+
 namespace DravoTor.Core;
 
 /// <summary>
@@ -68,7 +68,7 @@ public static class WorkshopContentVerifier
         if (manifestFile.Length > 64 * 1024 * 1024)
             throw new InvalidDataException("Steam Workshop manifest is too large.");
 
-        var manifest = Steam.DepotManifest.LoadFromFile(manifestPath);
+        var manifest = DepotManifest.LoadFromFile(manifestPath);
         // The manifest must match the requested id and depot and carry readable names, or the
         // counts would describe other content.
         if (manifest == null || manifest.ManifestGID != manifestId || manifest.DepotID != 221100 ||
@@ -81,22 +81,22 @@ public static class WorkshopContentVerifier
     }
 
     public static WorkshopContentCheck InspectFiles(
-        string folder, IReadOnlyList<Steam.DepotManifest.FileData> files, CancellationToken token)
+        string folder, IReadOnlyList<DepotManifest.FileData> files, CancellationToken token)
     {
         // The trailing separator makes the prefix test reject siblings such as "mod2" when root is
         // "mod".
         var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
         var expected = 0;
         var missing = 0;
-        var size = 0;
-        var authored = 0;
+        var wrongSize = 0;
+        var pbo = 0;
         ulong totalBytes = 0;
         var examples = new List<string>();
 
         foreach (var file in files)
         {
             token.ThrowIfCancellationRequested();
-            if ((file.Flags & Steam.EDepotFileFlag.Directory) != 0)
+            if ((file.Flags & EDepotFileFlag.Directory) != 0)
                 continue;
             var relative = file.FileName.Replace('\\', Path.DirectorySeparatorChar)
                 .Replace('/', Path.DirectorySeparatorChar);
@@ -106,7 +106,7 @@ public static class WorkshopContentVerifier
                 throw new InvalidDataException("Steam Workshop manifest contains an invalid path.");
             expected++;
             if (Path.GetExtension(full).Equals(".pbo", StringComparison.OrdinalIgnoreCase))
-                authored++;
+                pbo++;
             var info = new FileInfo(full);
             if (!info.Exists)
             {
@@ -121,12 +121,12 @@ public static class WorkshopContentVerifier
             checked { totalBytes += (ulong)info.Length; }
             if (info.Length != (long)file.TotalSize)
             {
-                size++;
+                wrongSize++;
                 if (examples.Count < 5)
                     examples.Add(file.FileName);
             }
         }
 
-        return new WorkshopContentCheck(true, expected, missing, size, authored, totalBytes, examples);
+        return new WorkshopContentCheck(true, expected, missing, wrongSize, pbo, totalBytes, examples);
     }
 }
