@@ -159,7 +159,7 @@ public sealed class DayZQueryClient
             }
             if (pieces.Count == total)
             {
-                var joined = pieces.Values.SelectMany(p => p).ToArray();
+                var joined = pieces.Values.SelectMany(piece => piece).ToArray();
                 if ((id & 0x80000000u) != 0)
                 {
                     if (outputSize is null || expectedCrc is null) throw new InvalidDataException("A2S compressed metadata ไม่ครบ");
@@ -252,7 +252,7 @@ public sealed class DayZQueryClient
         // The Workshop ID is little-endian in 1 to 8 bytes. Bytes 0x39 0x30 give 12345. Control
         // characters in the name become spaces before trimming.
         for(var i=0;i<modCount;i++) { _=m.ReadUInt32(); var idLength=m.ReadByte(); Require(idLength is >=1 and <=8,"Workshop ID length ไม่ถูกต้อง"); ulong id=0; for(var b=0;b<idLength;b++) id |= ((ulong)m.ReadByte())<<(8*b); var rawName=Encoding.UTF8.GetString(ReadExact(m,m.ReadByte())); var modName=new string(rawName.Select(c=>char.IsControl(c) ? ' ' : c).ToArray()).Trim();
-            Require(id!=0,$"Mod {modName} ไม่มี Workshop ID สาธารณะ ต้องให้ผู้ดูแลจัดรายการก่อนเข้าเกม"); Require(mods.All(m=>m.Id!=id),"เซิร์ฟเวอร์ประกาศ Workshop ID ซ้ำ"); mods.Add(new(id,string.IsNullOrWhiteSpace(modName)?$"Workshop {id}":modName)); }
+            Require(id!=0,$"Mod {modName} ไม่มี Workshop ID สาธารณะ ต้องให้ผู้ดูแลจัดรายการก่อนเข้าเกม"); Require(mods.All(mod=>mod.Id!=id),"เซิร์ฟเวอร์ประกาศ Workshop ID ซ้ำ"); mods.Add(new(id,string.IsNullOrWhiteSpace(modName)?$"Workshop {id}":modName)); }
         // The server-side mod entries are length-prefixed and skipped. If any bytes remain, one
         // more length-prefixed block is skipped, and anything after that is rejected.
         var serverModCount=m.ReadByte(); for(var i=0;i<serverModCount;i++) ReadExact(m,m.ReadByte()); if(unescaped.Position<unescaped.Length) ReadExact(m,m.ReadByte());

@@ -187,10 +187,10 @@ public sealed class SteamWorkshop : IDisposable
 
   public async Task<string> InspectAsync(ulong itemId, CancellationToken token)
   {
-    var d = await GetDetailsAsync(itemId, token);
+    var details = await GetDetailsAsync(itemId, token);
     var item = new PublishedFileId_t(itemId);
     bool installed = SteamUGC.GetItemInstallInfo(item, out _, out string? folder, 8192, out _);
-    return $"AppID={SteamUtils.GetAppID().m_AppId}; LoggedOn={SteamUser.BLoggedOn()}; OwnsDayZ={SteamApps.BIsSubscribedApp(new AppId_t(DayZ))}; Item={itemId}; Title={d.m_rgchTitle}; ConsumerApp={d.m_nConsumerAppID.m_AppId}; State={(EItemState)SteamUGC.GetItemState(item)}; Installed={installed}; Folder={folder}";
+    return $"AppID={SteamUtils.GetAppID().m_AppId}; LoggedOn={SteamUser.BLoggedOn()}; OwnsDayZ={SteamApps.BIsSubscribedApp(new AppId_t(DayZ))}; Item={itemId}; Title={details.m_rgchTitle}; ConsumerApp={details.m_nConsumerAppID.m_AppId}; State={(EItemState)SteamUGC.GetItemState(item)}; Installed={installed}; Folder={folder}";
   }
 
   private static async Task<SteamUGCDetails_t> GetDetailsAsync(ulong itemId, CancellationToken token)
