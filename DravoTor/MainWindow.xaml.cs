@@ -73,7 +73,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private bool newsPaused;
     private bool previewNewsPlaying;
     private bool newsRefreshPending;
-    private int newsLanguageRevision;
+    private int newsRevision;
     private string? previewLocalizedNewsRoot;
     private string? displayedNewsKey;
     private bool newsViewerOpen;
@@ -954,7 +954,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         if (!loaded || (preview && previewLocalizedNewsRoot == null) || newsLanguage == Strings.Code) return;
         newsLanguage = Strings.Code;
-        newsLanguageRevision++;
+        newsRevision++;
         newsSlideTimer.Stop();
         newsSequence.SetCatalog(Array.Empty<NewsSlide>());
         ClearNewsImages();
@@ -966,7 +966,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private void ChangeNewsServer()
     {
         if (!loaded || preview) return;
-        newsLanguageRevision++;
+        newsRevision++;
         newsSlideTimer.Stop();
         newsSequence.SetCatalog(Array.Empty<NewsSlide>());
         ClearNewsImages();
@@ -1008,7 +1008,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         newsRefreshing = true;
         // The revision and language are captured before awaiting. A language or server change
         // increments the revision, and results from the older request are dropped.
-        int revision = newsLanguageRevision;
+        int revision = newsRevision;
         string language = newsLanguage;
         string newsServer = selectedServerIndex == 1 ? "2" : "1";
         try
@@ -1016,7 +1016,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // The local news folder takes priority. The remote manifest is fetched only when that
             // folder has no slides for the current language.
             IReadOnlyList<NewsSlide> local = await Task.Run(() => LauncherNewsCatalog.Local(previewLocalizedNewsRoot ?? NewsFolder, language), lifetime.Token);
-            if (revision != newsLanguageRevision || closed) return;
+            if (revision != newsRevision || closed) return;
             if (previewLocalizedNewsRoot != null || local.Count > 0)
             {
                 await SetNewsAsync(local);
@@ -1029,7 +1029,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             using HttpResponseMessage response = await NewsHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, lifetime.Token);
             response.EnsureSuccessStatusCode();
             byte[] manifest = await ReadNewsBytesAsync(response, 131072, lifetime.Token);
-            if (revision != newsLanguageRevision || closed) return;
+            if (revision != newsRevision || closed) return;
             await SetNewsAsync(LauncherNewsCatalog.Remote(manifest, feed, language, newsServer));
         }
         catch (OperationCanceledException)
@@ -1150,7 +1150,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         if (newsChanging || newsSlides.Count == 0 || closed) return;
         newsChanging = true;
-        int revision = newsLanguageRevision;
+        int revision = newsRevision;
         bool displayed = false;
         try
         {
@@ -1174,7 +1174,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 try
                 {
                     BitmapSource image = await LoadNewsImageAsync(slide);
-                    if (!closed && revision == newsLanguageRevision)
+                    if (!closed && revision == newsRevision)
                     {
                         if (fade && NewsImage.Source != null && WindowState != WindowState.Minimized)
                         {
@@ -1185,7 +1185,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                             await Task.Delay(510, lifetime.Token);
                         }
 
-                        if (!closed && revision == newsLanguageRevision)
+                        if (!closed && revision == newsRevision)
                         {
                             NewsImage.Source = image;
                             NewsIncoming.BeginAnimation(UIElement.OpacityProperty, null);
@@ -1211,7 +1211,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             // The display is cleared only if this call showed nothing and no newer language or
             // server change has taken over the surface.
-            if (!displayed && !closed && revision == newsLanguageRevision)
+            if (!displayed && !closed && revision == newsRevision)
                 ClearNewsImages();
             newsChanging = false;
             Changed(null);
@@ -1283,7 +1283,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (!preview) throw new InvalidOperationException("Preview mode required");
         previewLocalizedNewsRoot = folder;
         newsLanguage = Strings.Code;
-        newsLanguageRevision++;
+        newsRevision++;
         newsSequence.SetCatalog(Array.Empty<NewsSlide>());
         ClearNewsImages();
         await RefreshNewsAsync();
