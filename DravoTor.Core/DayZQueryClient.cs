@@ -97,7 +97,7 @@ public sealed class DayZQueryClient
                 request = [.. requestBase, .. packet.AsSpan(1)];
                 continue;
             }
-            if (packet.Length == 0 || packet[0] != (requestType == 0x54 ? (byte)0x49 : (byte)0x45))
+            if (packet.Length == 0 || packet[0] != (requestType == 0x54 ? 0x49 : 0x45))
                 throw new InvalidDataException("รูปแบบคำตอบ A2S ไม่ถูกต้อง");
             return packet;
         }
@@ -248,7 +248,7 @@ public sealed class DayZQueryClient
         unescaped.Position=0; using var m=new BinaryReader(unescaped);
         // The bitmask has one flag per 4-byte field that follows. A mask of 0x0005 sets two bits
         // and so skips 8 bytes.
-        Require(m.ReadByte()==2,"ไม่รองรับ DayZ mod-query protocol เวอร์ชันนี้"); _=m.ReadByte(); var bitmask=m.ReadUInt16(); ReadExact(m, System.Numerics.BitOperations.PopCount((uint)bitmask) * 4); var modCount=m.ReadByte(); var mods=new List<WorkshopMod>();
+        Require(m.ReadByte()==2,"ไม่รองรับ DayZ mod-query protocol เวอร์ชันนี้"); _=m.ReadByte(); var bitmask=m.ReadUInt16(); ReadExact(m, System.Numerics.BitOperations.PopCount(bitmask) * 4); var modCount=m.ReadByte(); var mods=new List<WorkshopMod>();
         // The Workshop ID is little-endian in 1 to 8 bytes. Bytes 0x39 0x30 give 12345. Control
         // characters in the name become spaces before trimming.
         for(var i=0;i<modCount;i++) { _=m.ReadUInt32(); var idLength=m.ReadByte(); Require(idLength is >=1 and <=8,"Workshop ID length ไม่ถูกต้อง"); ulong id=0; for(var b=0;b<idLength;b++) id |= ((ulong)m.ReadByte())<<(8*b); var rawName=Encoding.UTF8.GetString(ReadExact(m,m.ReadByte())); var modName=new string(rawName.Select(c=>char.IsControl(c) ? ' ' : c).ToArray()).Trim();

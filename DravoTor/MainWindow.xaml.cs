@@ -201,7 +201,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
 
     public string RestartScheduleHint =>
-        string.Join(" · ", (IEnumerable<string>)(restartSchedules.Find(server.Host, server.Port)?.Times ?? new List<string>())) +
+        string.Join(" · ", restartSchedules.Find(server.Host, server.Port)?.Times ?? new List<string>()) +
         (Strings.IsEnglish
             ? " (UTC+7). Scheduled restarts only; manual and mod-update restarts may occur earlier."
             : " (เวลาไทย) นับตามตารางปกติ การรีสตาร์ตโดยแอดมินหรืออัปเดตม็อดอาจเกิดก่อนเวลานี้");
@@ -2873,9 +2873,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void UpdateServerHeroVideoPlayback()
     {
-        bool available = serverHeroVideoAvailable;
-        ServerHeroVideo.Visibility = available ? Visibility.Visible : Visibility.Collapsed;
-        bool play = available && !serverChoicePending && !closed && IsLoaded && WindowState != WindowState.Minimized &&
+        ServerHeroVideo.Visibility = serverHeroVideoAvailable ? Visibility.Visible : Visibility.Collapsed;
+        bool play = serverHeroVideoAvailable && !serverChoicePending && !closed && IsLoaded && WindowState != WindowState.Minimized &&
             Pages.SelectedIndex == 0 && !IsLaunchCompact && !updateDialogOpen && !guardDialogOpen && !nameDialogOpen && !newsViewerOpen;
         if (play == serverHeroVideoPlaying) return;
         serverHeroVideoPlaying = play;

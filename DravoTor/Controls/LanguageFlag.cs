@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Media;
-using M = System.Windows.Media;
 
 namespace DravoTor.Controls;
 
@@ -11,9 +10,9 @@ public sealed class LanguageFlag : FrameworkElement
 {
     public static readonly DependencyProperty CountryProperty = DependencyProperty.Register(nameof(Country), typeof(string), typeof(LanguageFlag),
         new FrameworkPropertyMetadata("TH", FrameworkPropertyMetadataOptions.AffectsRender));
-    private static readonly Brush Red = Frozen(M.Color.FromRgb(0xC8, 0x10, 0x2E));
-    private static readonly Brush Blue = Frozen(M.Color.FromRgb(0x01, 0x21, 0x69));
-    private static readonly Brush ThaiBlue = Frozen(M.Color.FromRgb(0x2D, 0x2A, 0x4A));
+    private static readonly Brush Red = Frozen(Color.FromRgb(0xC8, 0x10, 0x2E));
+    private static readonly Brush Blue = Frozen(Color.FromRgb(0x01, 0x21, 0x69));
+    private static readonly Brush ThaiBlue = Frozen(Color.FromRgb(0x2D, 0x2A, 0x4A));
 
     public string Country { get => (string)GetValue(CountryProperty); set => SetValue(CountryProperty, value); }
 
@@ -49,7 +48,7 @@ public sealed class LanguageFlag : FrameworkElement
         context.DrawLine(pen, new Point(width, 0), new Point(0, height));
     }
 
-    private static Brush Frozen(M.Color color)
+    private static Brush Frozen(Color color)
     {
         SolidColorBrush brush = new(color);
         brush.Freeze();

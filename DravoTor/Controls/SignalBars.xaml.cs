@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using M = System.Windows.Media;
 
 namespace DravoTor.Controls;
 
@@ -10,7 +9,7 @@ public partial class SignalBars : UserControl
     /// <summary>
     /// One shared brush serves every instance for unlit bars.
     /// </summary>
-    private static readonly Brush Inactive = new SolidColorBrush(M.Color.FromRgb(58, 77, 102));
+    private static readonly Brush Inactive = new SolidColorBrush(Color.FromRgb(58, 77, 102));
     public static readonly DependencyProperty LevelProperty = DependencyProperty.Register(nameof(Level), typeof(int), typeof(SignalBars), new PropertyMetadata(0, Refresh));
     public static readonly DependencyProperty SignalBrushProperty = DependencyProperty.Register(nameof(SignalBrush), typeof(Brush), typeof(SignalBars), new PropertyMetadata(Brushes.LightGreen, Refresh));
     public int Level { get => (int)GetValue(LevelProperty); set => SetValue(LevelProperty, value); }
